@@ -172,20 +172,20 @@ public class SqliteAppRepository : IAppRepository
             Id = reader.GetString(0),
             BundleIdentifier = reader.GetString(1),
             AppName = reader.GetString(2),
-            Version = reader.GetString(3)
+            Version = reader.GetString(3),
+            OriginalIpaPath = (reader.IsDBNull(4) ? null : reader.GetString(4)),
+            IconBase64 = (reader.IsDBNull(5) ? null : reader.GetString(5)),
+            // InstalledAt is NOT NULL in the schema, so it is parsed without a null check.
+            InstalledAt = DateTimeOffset.Parse(reader.GetString(6)),
+            LastRefreshedAt = (reader.IsDBNull(7) ? ((DateTimeOffset?)null) : DateTimeOffset.Parse(reader.GetString(7))),
+            // The cast does not validate; an integer with no matching enum member passes through
+            // unchanged.
+            SigningMethod = (SigningMethodType)reader.GetInt32(8),
+            ExpirationDate = (reader.IsDBNull(9) ? ((DateTimeOffset?)null) : DateTimeOffset.Parse(reader.GetString(9))),
+            Status = (AppLifecycleStatus)reader.GetInt32(10),
+            DeviceUdid = reader.GetString(11),
+            LastErrorMessage = (reader.IsDBNull(12) ? null : reader.GetString(12))
         };
-        managedApp.OriginalIpaPath = (reader.IsDBNull(4) ? null : reader.GetString(4));
-        managedApp.IconBase64 = (reader.IsDBNull(5) ? null : reader.GetString(5));
-        // InstalledAt is NOT NULL in the schema, so it is parsed without a null check.
-        managedApp.InstalledAt = DateTimeOffset.Parse(reader.GetString(6));
-        managedApp.LastRefreshedAt = (reader.IsDBNull(7) ? ((DateTimeOffset?)null) : DateTimeOffset.Parse(reader.GetString(7)));
-        // The cast does not validate; an integer with no matching enum member passes through
-        // unchanged.
-        managedApp.SigningMethod = (SigningMethodType)reader.GetInt32(8);
-        managedApp.ExpirationDate = (reader.IsDBNull(9) ? ((DateTimeOffset?)null) : DateTimeOffset.Parse(reader.GetString(9)));
-        managedApp.Status = (AppLifecycleStatus)reader.GetInt32(10);
-        managedApp.DeviceUdid = reader.GetString(11);
-        managedApp.LastErrorMessage = (reader.IsDBNull(12) ? null : reader.GetString(12));
         return managedApp;
     }
 }
