@@ -166,7 +166,7 @@ public class RefreshService : IRefreshService
                 var refreshed = await RefreshAppAsync(app, device, config, progress, cancellationToken);
                 refreshedApps.Add(refreshed);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 _logger.LogWarning("Skipping app {App} due to refresh failure: {Msg}", app.AppName, ex.Message);
             }
