@@ -120,19 +120,19 @@ public class SqliteAppRepository : IAppRepository
         command.Parameters.AddWithValue("@AppName", app.AppName);
         command.Parameters.AddWithValue("@Version", app.Version);
         // AddWithValue rejects a plain null, so nullable columns are bound to DBNull instead.
-        command.Parameters.AddWithValue("@OriginalIpaPath", app.OriginalIpaPath ?? ((object)DBNull.Value));
-        command.Parameters.AddWithValue("@IconBase64", app.IconBase64 ?? ((object)DBNull.Value));
+        command.Parameters.AddWithValue("@OriginalIpaPath", app.OriginalIpaPath ?? (object)DBNull.Value);
+        command.Parameters.AddWithValue("@IconBase64", app.IconBase64 ?? (object)DBNull.Value);
         // "O" keeps the offset and full precision, e.g. 2024-01-02T03:04:05.0000000+00:00, so
         // DateTimeOffset.Parse in ReadAppFromRecord restores the same instant.
         command.Parameters.AddWithValue("@InstalledAt", app.InstalledAt.ToString("O"));
-        command.Parameters.AddWithValue("@LastRefreshedAt", (object)(app.LastRefreshedAt.HasValue ? app.LastRefreshedAt.Value.ToString("O") : ((object)DBNull.Value)));
+        command.Parameters.AddWithValue("@LastRefreshedAt", app.LastRefreshedAt.HasValue ? app.LastRefreshedAt.Value.ToString("O") : DBNull.Value);
         // Enums are stored as their integer values; renumbering SigningMethodType or
         // AppLifecycleStatus changes the meaning of existing rows.
         command.Parameters.AddWithValue("@SigningMethod", (int)app.SigningMethod);
-        command.Parameters.AddWithValue("@ExpirationDate", (object)(app.ExpirationDate.HasValue ? app.ExpirationDate.Value.ToString("O") : ((object)DBNull.Value)));
+        command.Parameters.AddWithValue("@ExpirationDate", app.ExpirationDate.HasValue ? app.ExpirationDate.Value.ToString("O") : DBNull.Value);
         command.Parameters.AddWithValue("@Status", (int)app.Status);
         command.Parameters.AddWithValue("@DeviceUdid", app.DeviceUdid);
-        command.Parameters.AddWithValue("@LastErrorMessage", app.LastErrorMessage ?? ((object)DBNull.Value));
+        command.Parameters.AddWithValue("@LastErrorMessage", app.LastErrorMessage ?? (object)DBNull.Value);
         await command.ExecuteNonQueryAsync();
     }
 
@@ -156,7 +156,7 @@ public class SqliteAppRepository : IAppRepository
         // nothing silently.
         command.CommandText = "UPDATE ManagedApps SET Status = @Status, LastErrorMessage = @Msg WHERE Id = @Id";
         command.Parameters.AddWithValue("@Status", (int)status);
-        command.Parameters.AddWithValue("@Msg", errorMessage ?? ((object)DBNull.Value));
+        command.Parameters.AddWithValue("@Msg", errorMessage ?? (object)DBNull.Value);
         command.Parameters.AddWithValue("@Id", id);
         await command.ExecuteNonQueryAsync();
     }
@@ -167,25 +167,24 @@ public class SqliteAppRepository : IAppRepository
     /// </summary>
     private static ManagedApp ReadAppFromRecord(SqliteDataReader reader)
     {
-        ManagedApp managedApp = new ManagedApp
+        return new ManagedApp
         {
             Id = reader.GetString(0),
             BundleIdentifier = reader.GetString(1),
             AppName = reader.GetString(2),
             Version = reader.GetString(3),
-            OriginalIpaPath = (reader.IsDBNull(4) ? null : reader.GetString(4)),
-            IconBase64 = (reader.IsDBNull(5) ? null : reader.GetString(5)),
+            OriginalIpaPath = reader.IsDBNull(4) ? null : reader.GetString(4),
+            IconBase64 = reader.IsDBNull(5) ? null : reader.GetString(5),
             // InstalledAt is NOT NULL in the schema, so it is parsed without a null check.
             InstalledAt = DateTimeOffset.Parse(reader.GetString(6)),
-            LastRefreshedAt = (reader.IsDBNull(7) ? ((DateTimeOffset?)null) : DateTimeOffset.Parse(reader.GetString(7))),
+            LastRefreshedAt = reader.IsDBNull(7) ? null : DateTimeOffset.Parse(reader.GetString(7)),
             // The cast does not validate; an integer with no matching enum member passes through
             // unchanged.
             SigningMethod = (SigningMethodType)reader.GetInt32(8),
-            ExpirationDate = (reader.IsDBNull(9) ? ((DateTimeOffset?)null) : DateTimeOffset.Parse(reader.GetString(9))),
+            ExpirationDate = reader.IsDBNull(9) ? null : DateTimeOffset.Parse(reader.GetString(9)),
             Status = (AppLifecycleStatus)reader.GetInt32(10),
             DeviceUdid = reader.GetString(11),
-            LastErrorMessage = (reader.IsDBNull(12) ? null : reader.GetString(12))
+            LastErrorMessage = reader.IsDBNull(12) ? null : reader.GetString(12)
         };
-        return managedApp;
     }
 }
