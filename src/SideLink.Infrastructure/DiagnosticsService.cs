@@ -157,10 +157,10 @@ public class DiagnosticsService : IDiagnosticsService
         try
         {
             var serviceName = "Apple Mobile Device Service";
-            var drivers = ServiceController.GetServices();
+            var services = ServiceController.GetServices();
             // A substring match takes the first service whose name contains the phrase, so
             // variants with a different suffix still count.
-            var match = drivers.FirstOrDefault(s => s.ServiceName.Contains("Apple Mobile Device", StringComparison.OrdinalIgnoreCase));
+            var match = services.FirstOrDefault(s => s.ServiceName.Contains("Apple Mobile Device", StringComparison.OrdinalIgnoreCase));
 
             if (match != null)
             {
@@ -231,12 +231,12 @@ public class DiagnosticsService : IDiagnosticsService
 
     private static DiagnosticCheckResult CheckAppleDrivers()
     {
-        var path1 = @"C:\Program Files\Common Files\Apple\Mobile Device Support\MobileDevice.dll";
-        var path2 = @"C:\Program Files (x86)\Common Files\Apple\Mobile Device Support\MobileDevice.dll";
+        var programFilesPath = @"C:\Program Files\Common Files\Apple\Mobile Device Support\MobileDevice.dll";
+        var programFilesX86Path = @"C:\Program Files (x86)\Common Files\Apple\Mobile Device Support\MobileDevice.dll";
 
         // Either install location is accepted. The message reports the first of the two that
         // exists.
-        if (File.Exists(path1) || File.Exists(path2))
+        if (File.Exists(programFilesPath) || File.Exists(programFilesX86Path))
         {
             return new DiagnosticCheckResult
             {
@@ -244,7 +244,7 @@ public class DiagnosticsService : IDiagnosticsService
                 Category = "Apple Drivers",
                 Passed = true,
                 Severity = DiagnosticSeverity.Success,
-                Message = $"MobileDevice.dll found at {(File.Exists(path1) ? path1 : path2)}."
+                Message = $"MobileDevice.dll found at {(File.Exists(programFilesPath) ? programFilesPath : programFilesX86Path)}."
             };
         }
 

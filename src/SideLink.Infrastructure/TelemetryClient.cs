@@ -22,8 +22,8 @@ public class TelemetryClient : ITelemetryClient
         _logger = logger;
         // A trailing slash on the base URL is trimmed so joining the path never yields a double
         // slash.
-        string environmentVariable = Environment.GetEnvironmentVariable("SIDELINK_WEB_URL") ?? "https://telemetry-web.example";
-        _telemetryUrl = environmentVariable.TrimEnd('/') + "/api/app/telemetry";
+        string webUrl = Environment.GetEnvironmentVariable("SIDELINK_WEB_URL") ?? "https://telemetry-web.example";
+        _telemetryUrl = webUrl.TrimEnd('/') + "/api/app/telemetry";
     }
 
     public Task TrackEventAsync(string action, string status, string? deviceModel = null, string? iosVersion = null, string? errorCode = null, string? errorMessage = null)
